@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace solrara
+{
+    public partial class App : Application
+    {
+    }
+}
