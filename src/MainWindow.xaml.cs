@@ -1430,70 +1430,49 @@ namespace solrara
                     myNum = 0;
                     if (int.TryParse(sts, out myNum))
                     {
-                        if (myNum == 1)
-                        {
-                            CB_Bold.IsChecked = true;
-                        }
+                        CB_Bold.IsChecked = myNum == 1;
                     }
 
                     sts = sr.ReadLine();    // Italic
                     myNum = 0;
                     if (int.TryParse(sts, out myNum))
                     {
-                        if (myNum == 1)
-                        {
-                            CB_Italic.IsChecked = true;
-                        }
+                        CB_Italic.IsChecked = myNum == 1;
                     }
 
                     sts = sr.ReadLine();    // Underline
                     myNum = 0;
                     if (int.TryParse(sts, out myNum))
                     {
-                        if (myNum == 1)
-                        {
-                            CB_Underline.IsChecked = true;
-                        }
+                        CB_Underline.IsChecked = myNum == 1;
                     }
 
                     sts = sr.ReadLine();    // Strikethrough
                     myNum = 0;
                     if (int.TryParse(sts, out myNum))
                     {
-                        if (myNum == 1)
-                        {
-                            CB_Strikethrough.IsChecked = true;
-                        }
+                        CB_Strikethrough.IsChecked = myNum == 1;
                     }
 
                     sts = sr.ReadLine();    // Shadow
                     myNum = 0;
                     if (int.TryParse(sts, out myNum))
                     {
-                        if (myNum == 1)
-                        {
-                            CB_Shadow.IsChecked = true;
-                        }
+                        CB_Shadow.IsChecked = myNum == 1;
                     }
 
                     sts = sr.ReadLine();    // Bordering
                     myNum = 0;
                     if (int.TryParse(sts, out myNum))
                     {
-                        if (myNum == 1)
-                        {
-                            CB_Bordering.IsChecked = true;
-                        }
+                        CB_Bordering.IsChecked = myNum == 1;
                     }
 
                     sts = sr.ReadLine();    // Tategaki
                     myNum = 0;
                     if (int.TryParse(sts, out myNum))
                     {
-                        if (myNum == 1)
-                        {
-                            CB_Tategaki.IsChecked = true;
-                        }
+                        CB_Tategaki.IsChecked = myNum == 1;
                     }
 
                     sts = sr.ReadLine();    // Waku
