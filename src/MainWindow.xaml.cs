@@ -269,10 +269,9 @@ namespace solrara
 
                 if (encF == 1)
                 {
-                    // This compares two brush instances by reference, so it is never true for a
-                    // newly created brush. BU_Col2 keeps its colour here, while the GD1 backdrop
-                    // and BitmapDraw still force white when encF is 1.
-                    if (BU_Col2.Background == new SolidColorBrush(transparentCol))
+                    // A transparent background becomes white, as the GD1 backdrop and BitmapDraw
+                    // also force white when encF is 1.
+                    if (BU_Col2.Background.ToString() == transparentCol.ToString())
                     {
                         BU_Col2.Background = new SolidColorBrush(System.Windows.Media.Colors.White);
                     }
@@ -465,14 +464,15 @@ namespace solrara
             }
 
             // WM_COPYDATA (0x4A) carries an ANSI string. cbData counts the terminating null, which
-            // assumes one byte per character, true only for single-byte text such as "123_1". The
-            // HGlobal from StringToHGlobalAnsi is not freed here.
+            // assumes one byte per character, true only for single-byte text such as "123_1".
+            // SendMessage returns once the message is handled, so the HGlobal is freed after it.
             COPYDATASTRUCT my = new COPYDATASTRUCT();
             my.dwData = IntPtr.Zero;
             my.lpData = Marshal.StringToHGlobalAnsi(msg);
             my.cbData = msg.Length + 1;
 
             SendMessage((IntPtr)n, 0x4A, IntPtr.Zero, ref my);
+            Marshal.FreeHGlobal(my.lpData);
         }
 
         private void Menu_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
@@ -519,8 +519,10 @@ namespace solrara
                 bg.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(ptr, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
                 bu.Background = bg;
                 // GetHbitmap allocates a GDI bitmap that CreateBitmapSourceFromHBitmap copies, so
-                // the handle is released here to avoid leaking GDI objects on every hover.
+                // the handle and the GDI+ bitmap are released here to avoid leaking GDI objects on
+                // every hover.
                 DeleteObject(ptr);
+                bmp.Dispose();
             }
         }
 
@@ -538,6 +540,7 @@ namespace solrara
                 bg.ImageSource = Imaging.CreateBitmapSourceFromHBitmap(ptr, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
                 bu.Background = bg;
                 DeleteObject(ptr);
+                bmp2.Dispose();
             }
         }
 
@@ -1216,15 +1219,16 @@ namespace solrara
         private double FontSize_Get()
         {
             string fontStr = CB_FontSize.Text;
-            // A chosen list item takes priority over typed text. An unparsable value falls back to
-            // 9, and anything above 300 is clamped, with the box rewritten to match.
+            // A chosen list item takes priority over typed text. An unparsable or non-positive
+            // value falls back to 9, and anything above 300 is clamped, with the box rewritten to
+            // match.
             if (CB_FontSize.SelectedItem != null)
             {
                 fontStr = CB_FontSize.SelectedItem.ToString();
             }
             double FS = 9;
             double FS2 = 9;
-            if (double.TryParse(fontStr, out FS2))
+            if (double.TryParse(fontStr, out FS2) && FS2 > 0)
             {
                 FS = FS2;
             }
@@ -1624,7 +1628,10 @@ namespace solrara
                     sw.WriteLine("[TextEnd]");
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("保存できませんでした\n" + ex.Message, "保存");
+            }
         }
 
         private void Bitmap_Save(BitmapSource bitmapSource, string path, int encF)
