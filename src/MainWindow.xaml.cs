@@ -902,7 +902,7 @@ namespace solrara
                         // This resets the per-character offset, angle and scale and then sets them
                         // for the current glyph. It must run before dpoint and the transforms are
                         // computed.
-                        one_ExceptionHandling(ll);
+                        Tategaki_CharAdjust(ll);
 
                         // Columns run from right to left: line 0 gets the rightmost column. Each
                         // character is centred in an fSize cell and nudged by tategakiPoint in
@@ -943,29 +943,29 @@ namespace solrara
             return rtb;
         }
 
-        private void one_ExceptionHandling(string ii)
+        private void Tategaki_CharAdjust(string ch)
         {
             this.tategakiPoint = new System.Windows.Point(0.00, 0.00);
             this.tategakiAngle = 0.0;
             this.tategakiScaleX = 1.0;
             // Small kana move up and to the right within their cell, by 0.15 of the font size each
             // way.
-            if (ii == "ぁ" || ii == "ぃ" || ii == "ぅ" || ii == "ぇ" || ii == "ぉ" || ii == "っ" || ii == "ゃ" || ii == "ゅ" || ii == "ょ" || ii == "ゎ" || ii == "ァ" || ii == "ィ" || ii == "ゥ" || ii == "ェ" || ii == "ォ" || ii == "ッ" || ii == "ャ" || ii == "ュ" || ii == "ョ" || ii == "ヮ")
+            if (ch == "ぁ" || ch == "ぃ" || ch == "ぅ" || ch == "ぇ" || ch == "ぉ" || ch == "っ" || ch == "ゃ" || ch == "ゅ" || ch == "ょ" || ch == "ゎ" || ch == "ァ" || ch == "ィ" || ch == "ゥ" || ch == "ェ" || ch == "ォ" || ch == "ッ" || ch == "ャ" || ch == "ュ" || ch == "ョ" || ch == "ヮ")
             {
                 this.tategakiPoint = new System.Windows.Point(0.15, -0.15);
             }
-            if (ii == "。" || ii == "、")
+            if (ch == "。" || ch == "、")
             {
                 // Ideographic full stops and commas move to the upper right of their cell.
                 this.tategakiPoint = new System.Windows.Point(0.6, -0.45);
             }
-            if (ii == "ー" || ii == "－" || ii == "～")
+            if (ch == "ー" || ch == "－" || ch == "～")
             {
                 this.tategakiAngle = 90d;
                 this.tategakiScaleX = -1d;
             }
             // Brackets are turned 90° so that they open and close along the vertical line.
-            if (ii == "「" || ii == "」" || ii == "『" || ii == "』" || ii == "［" || ii == "］" || ii == "【" || ii == "】" || ii == "（" || ii == "）" || ii == "｛" || ii == "｝" || ii == "〔" || ii == "〕" || ii == "＜" || ii == "＞" || ii == "〖" || ii == "〗")
+            if (ch == "「" || ch == "」" || ch == "『" || ch == "』" || ch == "［" || ch == "］" || ch == "【" || ch == "】" || ch == "（" || ch == "）" || ch == "｛" || ch == "｝" || ch == "〔" || ch == "〕" || ch == "＜" || ch == "＞" || ch == "〖" || ch == "〗")
             {
                 this.tategakiAngle = 90d;
             }
