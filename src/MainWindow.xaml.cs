@@ -937,7 +937,7 @@ namespace solrara
                 hh = (int)FontSize_Get() * 2 * 3;
             }
 
-            RenderTargetBitmap rtb = new RenderTargetBitmap((int)ww + wid, (int)hh + hei, 96.0, 96.0, PixelFormats.Pbgra32);
+            RenderTargetBitmap rtb = new RenderTargetBitmap(ww + wid, hh + hei, 96.0, 96.0, PixelFormats.Pbgra32);
             rtb.Render(overlay);
 
             return rtb;
