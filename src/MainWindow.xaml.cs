@@ -627,10 +627,10 @@ namespace solrara
 
         private void Menu_Help_Click(object sender, RoutedEventArgs e)
         {
-            string exe = "solrara.htm";
-            if (System.IO.File.Exists(exe))
+            string helpPath = "solrara.htm";
+            if (System.IO.File.Exists(helpPath))
             {
-                System.Diagnostics.Process.Start(exe);
+                System.Diagnostics.Process.Start(helpPath);
             }
         }
 
