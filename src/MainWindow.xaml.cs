@@ -189,8 +189,8 @@ namespace solrara
                                 CB_FontSize.Text = Math.Abs(s * 20 / 15).ToString();
                             }
                             bool b = true;
-                            // An empty last token, as with the single argument "ate", makes
-                            // Substring(0, 1) throw inside Window_Loaded.
+                            // The command line is trimmed, so the last token is never empty. With
+                            // the single argument "ate" it is "ate" itself, and the text turns vertical.
                             if (my.Substring(0, 1) == "-")
                             {
                                 b = false;
